@@ -45,7 +45,7 @@ public sealed class SupabaseApi
         return rows[0];
     }
 
-    public Task PushAsync(string secret, DateOnly day, int delta, CancellationToken ct = default)
+    public Task PushAsync(string secret, DateTime day, int delta, CancellationToken ct = default)
         => RpcAsync<object?>("push_desktop_count", new
         {
             p_secret = secret,
@@ -58,7 +58,7 @@ public sealed class SupabaseApi
     {
         try
         {
-            await PushAsync(secret, DateOnly.FromDateTime(DateTime.Now), 0, ct);
+            await PushAsync(secret, DateTime.Today, 0, ct);
             return true;
         }
         catch (ApiException ex) when (ex.Message.Contains("not paired", StringComparison.OrdinalIgnoreCase))

@@ -116,7 +116,7 @@ public sealed class RawMouseListener : IDisposable
 
         if (settings.MinIntervalMs > 0)
         {
-            long now = Environment.TickCount64;
+            long now = System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
             // The last time moves only when a click counts. With 150 ms, clicks at 1000, 1100 and
             // 1200 count at 1000 and 1200, because 100 is under 150 and 200 is not.
             if (now - _lastCountedTicks < settings.MinIntervalMs) return;
@@ -152,12 +152,16 @@ public sealed class RawMouseListener : IDisposable
     private sealed class Sink : NativeWindow, IDisposable
     {
         private const int HWND_MESSAGE = -3;
+        // Mono can't create a message-only window, nor destroy a window that is no control's, so
+        // there the sink is a hidden top-level window that is let go at the end.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
         private readonly RawMouseListener _owner;
 
         public Sink(RawMouseListener owner)
         {
             _owner = owner;
-            CreateHandle(new CreateParams { Parent = new IntPtr(HWND_MESSAGE) });
+            if (OnMono) CreateHandle(new CreateParams { Caption = "" });
+            else CreateHandle(new CreateParams { Parent = new IntPtr(HWND_MESSAGE) });
         }
 
         protected override void WndProc(ref Message m)
@@ -173,6 +177,10 @@ public sealed class RawMouseListener : IDisposable
             base.WndProc(ref m);
         }
 
-        public void Dispose() => DestroyHandle();
+        public void Dispose()
+        {
+            if (OnMono) ReleaseHandle();
+            else DestroyHandle();
+        }
     }
 }

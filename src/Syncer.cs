@@ -151,7 +151,7 @@ public sealed class Syncer : IDisposable
 
             foreach (var (day, amount) in snapshot)
             {
-                if (!DateOnly.TryParse(day, out var d)) continue;
+                if (!DateTime.TryParse(day, out var d)) continue;
                 await _api.PushAsync(secret, d, amount);
 
                 // Only a delta that actually reached the server leaves the queue.
@@ -192,7 +192,7 @@ public sealed class Syncer : IDisposable
     {
         var secret = Store.Unprotect(_state.SecretProtected);
         if (secret is null) return;
-        try { await _api.PushAsync(secret, DateOnly.FromDateTime(DateTime.Now), 0); }
+        try { await _api.PushAsync(secret, DateTime.Today, 0); }
         catch { /* heartbeat is best effort */ }
     }
 
