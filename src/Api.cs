@@ -22,7 +22,7 @@ public sealed class ApiException : Exception
 
 public sealed class SupabaseApi
 {
-    const string BaseUrl = "https://sync-backend.example";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("BARAKAT_SYNC_URL") ?? "https://sync-backend.example";
     const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
     const string Target = "tasbih";
 
