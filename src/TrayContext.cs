@@ -34,8 +34,8 @@ internal sealed class TrayContext : ApplicationContext
 
         _listener = new RawMouseListener(() => _settings);
         // Raised from the listener's window procedure, which runs on the thread that created it,
-        // so each counted click reaches the syncer on the UI thread.
-        _listener.Counted += () => _syncer.Add();
+        // so each counted click reaches the syncer on the UI thread. Nothing counts until paired.
+        _listener.Counted += () => { if (_syncer.State.IsPaired) _syncer.Add(); };
 
         _pairItem.Click += (_, _) => TogglePairing();
         _sendItem.Click += async (_, _) => await _syncer.FlushAsync();
