@@ -194,9 +194,11 @@ internal sealed class TrayContext : ApplicationContext
 
     private void Exit()
     {
-        // Waits at most five seconds so a dead network cannot stop the app quitting; the wait
-        // blocks the UI thread meanwhile.
-        try { if (_settings.AutoSend) _syncer.FlushAsync().Wait(TimeSpan.FromSeconds(5)); }
+        // Waits at most five seconds so a dead network cannot stop the app quitting. The flush runs
+        // on the thread pool, since its awaits would otherwise wait for this blocked UI thread; the
+        // menu is no longer refreshed from it.
+        _syncer.Changed -= Refresh;
+        try { if (_settings.AutoSend) Task.Run(_syncer.FlushAsync).Wait(TimeSpan.FromSeconds(5)); }
         catch { /* anything waiting on a dead network waits for the next run */ }
         ExitThread();
     }
