@@ -228,8 +228,8 @@ internal static class Startup
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(Key, true);
-            // With no Run key there is nothing to write, and the setting quietly does nothing.
+            // Created where it is missing (a new profile, or Mono's registry), then opened for writing.
+            using var key = Registry.CurrentUser.CreateSubKey(Key);
             if (key == null) return;
 
             if (enabled)
