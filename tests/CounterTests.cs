@@ -183,7 +183,7 @@ public sealed class CounterTests
         var before = _app.Total();
         using var tray = new TrayContext();
         App.Click(1);
-        App.Pump(0.5);
+        App.Pump(1);
         var quit = DateTime.UtcNow;
         typeof(TrayContext).GetMethod("Exit", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tray, null);
         Assert.True(DateTime.UtcNow - quit < TimeSpan.FromSeconds(4));
