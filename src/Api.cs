@@ -74,7 +74,7 @@ public sealed class SupabaseApi
         {
             res = await Http.PostAsJsonAsync(BaseUrl + "/rest/v1/rpc/" + fn, body, ct);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             throw new HttpRequestException("Could not reach the server: " + ex.Message, ex);
         }
