@@ -19,7 +19,7 @@ public sealed class Syncer : IDisposable
     bool _dirty;
     bool _flushing;
     DateTime _lastFlush = DateTime.UtcNow;
-    DateTime _lastBeat = DateTime.UtcNow.AddMinutes(-5);
+    DateTime _lastBeat = DateTime.UtcNow.AddMinutes(-BeatMinutes);
     DateTime _lastSave = DateTime.UtcNow;
     const int BeatMinutes = 5;
 
