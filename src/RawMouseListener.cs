@@ -56,7 +56,7 @@ public sealed class RawMouseListener : IDisposable
 
     private readonly Sink _sink;
     private readonly Func<Settings> _settings;
-    private long _lastCountedTicks;
+    private long _lastCountedMs;
     /// <summary>
     /// A mouse report fits easily: on 64-bit a 24-byte header plus a 24-byte RAWMOUSE makes 48
     /// bytes.
@@ -119,8 +119,8 @@ public sealed class RawMouseListener : IDisposable
             long now = System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
             // The last time moves only when a click counts. With 150 ms, clicks at 1000, 1100 and
             // 1200 count at 1000 and 1200, because 100 is under 150 and 200 is not.
-            if (now - _lastCountedTicks < settings.MinIntervalMs) return;
-            _lastCountedTicks = now;
+            if (now - _lastCountedMs < settings.MinIntervalMs) return;
+            _lastCountedMs = now;
         }
 
         Counted?.Invoke();
