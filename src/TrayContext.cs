@@ -93,7 +93,8 @@ internal sealed class TrayContext : ApplicationContext
             else OpenSettings();
         };
 
-        // Called before the Changed handler is the only thing keeping the menu current.
+        // Called once here, as Refresh skipped every change raised before the icon existed; from now
+        // on the Changed handler keeps the menu current.
         Refresh();
 
         if (!_syncer.State.IsPaired)
